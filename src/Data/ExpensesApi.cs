@@ -113,7 +113,7 @@ public sealed class ExpensesApi(Account account)
     => WriteAsync(HttpMethod.Delete, $"/groups/{groupId}/comments/{commentId}");
 
   public Task<Result> AddPaymentAsync(int groupId, int from, int to,
-                                      double amount, string paidOn, string note)
+                                      double amount, string paidOn, string? note = null)
     => WriteAsync(HttpMethod.Post, $"/groups/{groupId}/payments",
       new JsonObject
       {

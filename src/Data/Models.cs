@@ -13,8 +13,8 @@ public sealed record ActivityItem(
     string CreatedAt);
 
 public sealed record Stats(double Total,
-    IReadOnlyList<(string Category, double Amount)> ByCategory,
-    IReadOnlyList<(string Month, double Amount)> ByMonth,
+    IReadOnlyList<(string Category, double Sum)> ByCategory,
+    IReadOnlyList<(string Month, double Sum)> ByMonth,
     IReadOnlyList<(int MemberId, double Paid, double Owed)> ByMember);
 
 public sealed record GroupData(

@@ -25,7 +25,7 @@ public static class ExpenseDialogs
 
         DialogWindow? dialog = null;
         var body = Ui.Stack(10, Ui.Title(Ui.Money(e.Amount, cur)),
-            Ui.Body($"{Model.CategoryIcon(e.Category)} {L10n.L("cat_" + e.Category)} · {Ui.Day(e.SpentOn)} · {L10n.L("split_" + e.SplitMode)}", muted: true),
+            Ui.Body($"{Model.CategoryIcon(e.Category)} {L10n.L("cat_" + e.Category)} · {Ui.Day(e.SpentOn)} · {L10n.L("split_" + e.SplitMode)}", accent: true),
             Ui.Strong(L10n.L("paid_line", Name(e.PaidBy), Ui.Money(e.Amount, cur))));
         foreach (var s in e.Shares)
             body.Children.Add(Ui.Line(Ui.Body(Name(s.MemberId) + (s.MemberId == d.MyMemberId ? " (" + L10n.L("you") + ")" : "")),
@@ -33,10 +33,10 @@ public static class ExpenseDialogs
         if (e.Note is not null) body.Children.Add(Ui.Card(Ui.Body(e.Note), 10));
 
         body.Children.Add(Ui.Subtitle(L10n.L("comments")));
-        if (comments.Count == 0) body.Children.Add(Ui.Body(L10n.L("no_comments"), muted: true));
+        if (comments.Count == 0) body.Children.Add(Ui.Body(L10n.L("no_comments"), accent: true));
         foreach (var c in comments)
         {
-            var line = Ui.Stack(2, Ui.Strong(Name(c.MemberId)), Ui.Body(c.Body), Ui.Body(Ui.Moment(c.CreatedAt), muted: true));
+            var line = Ui.Stack(2, Ui.Strong(Name(c.MemberId)), Ui.Body(c.Body), Ui.Body(Ui.Moment(c.CreatedAt), accent: true));
             // A comment can be deleted by its author or by the group owner.
             if (c.MemberId == d.MyMemberId || d.IsOwner)
             {
@@ -52,7 +52,7 @@ public static class ExpenseDialogs
         body.Children.Add(Ui.Row(8,
             comment, Ui.Plain(L10n.L("send"), (_, _) => { action = "send"; dialog?.Hide(); })));
 
-        dialog = new DialogWindow(e.Title, body, L10n.L("edit"), L10n.L("close"), L10n.L("delete"), minWidth: 560, minHeight: 640);
+        dialog = new DialogWindow(e.Title, body, L10n.L("edit"), L10n.L("close"), L10n.L("delete"), width: 560, height: 640);
         var result = await dialog.ShowAsync(window);
         // Editing returns the form's result directly, so the detail view is not reopened after an
         // edit.
@@ -87,7 +87,7 @@ public static class ExpenseDialogs
     }
 
     /// <summary>Create (editing == null) or edit an expense. Returns true when saved.</summary>
-    public static async Task<bool> FormAsync(MainWindow window, GroupData d, Expense? editing)
+    public static async Task<bool> FormAsync(MainWindow window, GroupData d, Expense? editing = null)
     {
         var cur = d.Group.Currency;
         var members = d.Active.ToList();
@@ -188,7 +188,7 @@ public static class ExpenseDialogs
         while (true)
         {
             dialog = new DialogWindow(editing is null ? L10n.L("add_expense") : L10n.L("edit_expense"),
-                                      body, L10n.L("save"), L10n.L("cancel"), minWidth: 560, minHeight: 700);
+                                      body, L10n.L("save"), L10n.L("cancel"), width: 560, height: 700);
             Refresh();
             var result = await dialog.ShowAsync(window);
             // The body is released from the closed dialog so the next dialog in the loop can host
@@ -215,7 +215,7 @@ public static class ExpenseDialogs
     }
 
     private static Control Field(string label, Control field)
-        => Ui.Stack(2, Ui.Body(label, muted: true), field);
+        => Ui.Stack(2, Ui.Body(label, accent: true), field);
 
     /// <summary>Record that one member paid another.</summary>
     public static async Task<bool> PaymentAsync(MainWindow window, GroupData d)
@@ -238,7 +238,7 @@ public static class ExpenseDialogs
         var body = Ui.Stack(10,
             Ui.Row(12, Field(L10n.L("payment_from"), from), Field(L10n.L("payment_to"), to)),
             Field(L10n.L("amount"), amount), Field(L10n.L("note"), note));
-        var dialog = new DialogWindow(L10n.L("new_payment"), body, L10n.L("save"), L10n.L("cancel"), minWidth: 520);
+        var dialog = new DialogWindow(L10n.L("new_payment"), body, L10n.L("save"), L10n.L("cancel"), width: 520);
         if (await dialog.ShowAsync(window) != DialogResult.Primary) return false;
         var total = Model.ParseAmount(amount.Text ?? "");
         var f = (int)((ComboBoxItem)from.SelectedItem!).Tag!;

@@ -387,7 +387,7 @@ public sealed class GroupPage : UserControl, IReloadable
     {
         // The form is told whether the group already has expenses or payments.
         var form = new GroupForm(data.Group.Name, data.Group.Kind, data.Group.Currency,
-            hasHistory: data.Expenses.Count > 0 || data.Payments.Count > 0);
+            currencyLocked: data.Expenses.Count > 0 || data.Payments.Count > 0);
         var deleting = false;
         DialogWindow? dialog = null;
         var delete = new Button
