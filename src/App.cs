@@ -12,7 +12,7 @@ namespace ZaldaDex.Expenses;
 public sealed class App : Application
 {
     public static Settings Settings { get; } = new(Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ZaldaDex.Expenses", "settings.json"));
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "ZaldaDex.Expenses", "settings.json"));
     public static Account Account { get; } = new(Settings);
     public static ExpensesApi Api { get; } = new(Account);
     public static string Version => typeof(App).Assembly.GetName().Version!.ToString(3);
