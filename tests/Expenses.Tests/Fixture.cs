@@ -46,14 +46,38 @@ public static class Fixture
         return (account, new ExpensesApi(account), email);
     }
 
-    /// <summary>The program's own account signed up and paid; returns its ExpensesApi.</summary>
-    public static ExpensesApi SignedIn()
+    /// <summary>The program's own account signed up, and marked paid unless paid is false.</summary>
+    public static string SignedIn(bool paid = true)
     {
         App.Settings.Set("server", Address.Value);
         var email = $"{Guid.NewGuid():N}@test.example";
         Assert.True(Wait(App.Account.SignInAsync(true, "", "", email)));
-        Store.MarkPaid(email);
-        return App.Api;
+        if (paid) Store.MarkPaid(email);
+        return email;
+    }
+
+    /// <summary>A new group of the program's account with the guests named; its members, me first.</summary>
+    public static (int Id, int[] Members) NewGroup(params string[] guests)
+    {
+        SignedIn();
+        var id = Wait(App.Api.CreateGroupAsync("Trip", "trip", "EUR")).Id!.Value;
+        foreach (var guest in guests) Wait(App.Api.AddGuestAsync(id, guest));
+        return (id, Wait(App.Api.GroupAsync(id))!.Members.Select(m => m.Id).ToArray());
+    }
+
+    /// <summary>An expense split equally between forWhom.</summary>
+    public static int Spend(int id, string title, double amount, int paidBy, params int[] forWhom)
+        => Wait(App.Api.SaveExpenseAsync(id, null, Model.ExpenseBody(title, amount, paidBy, "equal",
+            forWhom.ToDictionary(m => m, _ => "1"), "food", "2026-03-04", null))).Id!.Value;
+
+    /// <summary>The window on the group's page, on the tab named.</summary>
+    public static MainWindow OpenGroup(int id, string tab = "expenses")
+    {
+        var window = Open();
+        window.OpenGroup(id);
+        Until(() => Shows(window, "Trip"));
+        Click(window, L10n.L("tab_" + tab));
+        return window;
     }
 
     public static MainWindow Open()
@@ -81,14 +105,18 @@ public static class Fixture
         return task.Result;
     }
 
+    public static void Wait(Task task) => Until(() => task.IsCompleted);
+
     public static IEnumerable<T> All<T>(ILogical root) => root.GetLogicalDescendants().OfType<T>();
 
     public static bool Shows(ILogical root, string text) => All<TextBlock>(root).Any(t => t.Text?.Contains(text) == true);
 
-    public static void Click(ILogical root, string label)
+    /// <summary>Clicks the button with the label: the nth of them, the last when nth is -1.</summary>
+    public static void Click(ILogical root, string label, int nth = -1)
     {
         Button? button = null;
-        Until(() => (button = All<Button>(root).LastOrDefault(b => b.Content as string == label && b.IsEffectivelyVisible)) is not null);
+        Until(() => (button = All<Button>(root).Where(b => b.Content as string == label && b.IsEffectivelyVisible)
+            .ElementAtOrDefault(nth < 0 ? ^1 : nth)) is not null);
         button!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Dispatcher.UIThread.RunJobs();
     }
@@ -101,10 +129,14 @@ public static class Fixture
         Dispatcher.UIThread.RunJobs();
     }
 
-    /// <summary>The dialog window open over the window.</summary>
+    /// <summary>The newest dialog window open over the window.</summary>
     public static Window Dialog(Window window)
     {
-        Until(() => window.OwnedWindows.Count > 0);
-        return window.OwnedWindows[^1];
+        Window? dialog = null;
+        Until(() => (dialog = window.OwnedWindows.LastOrDefault(d => d.IsVisible)) is not null);
+        return dialog!;
     }
+
+    /// <summary>Presses the text shown, as a click on its row.</summary>
+    public static void Press(Window window, string text) => Press(window, All<TextBlock>(window).First(t => t.Text?.Contains(text) == true));
 }
