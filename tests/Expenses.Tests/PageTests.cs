@@ -26,7 +26,7 @@ public class PageTests
         Until(() => Shows(window, L("account_sign_in_failed")));
         All<TextBox>(window).Single().Text = email;
         Click(window, L("create_account"));
-        Until(() => Shows(window, L("account_signed_in", Me)));
+        Until(() => App.Account.Profile is not null && Shows(window, L("account_signed_in", Me)));
         Assert.Single(All<AccountPage>(window));
         Assert.Null(App.Settings.Get("theme"));
         Click(window, L("home"));
