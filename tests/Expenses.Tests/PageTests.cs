@@ -66,10 +66,15 @@ public class PageTests
     }
 
     [AvaloniaFact]
-    public void RefusalShowsTheMessageWithSubscribeAndRetry()
+    public void LoadFailureAndRefusalOfferRetryAndTheRefusalSubscribe()
     {
         var email = SignedIn(paid: false);
+        App.Settings.Set("server", "http://127.0.0.1:1");
         var window = Open();
+        Until(() => Shows(window, L("load_failed")));
+        Assert.DoesNotContain(All<Button>(window), b => b.Content as string == L("subscribe_open"));
+        App.Settings.Set("server", Address.Value);
+        Click(window, L("retry"));
         Until(() => Shows(window, "subscription"));
         Assert.Contains(All<Button>(window), b => b.Content as string == L("subscribe_open"));
         Store.MarkPaid(email);
