@@ -28,19 +28,18 @@ namespace ExpensesServer
                     if (user is null) return Results.Json(new { error = "Sign in first." }, statusCode: 401);
                     if (read && !user.Paid)
                         return Results.Json(new { error = "This account has no subscription. Subscribe to see your groups." }, statusCode: 403);
-                    try { return Results.Json(act(user)); }
-                    catch (Refused refused) { return Results.Json(new { error = refused.Message }, statusCode: refused.Code); }
+                    return Answer(() => act(user));
                 }
             }
 
-            app.MapPost("/signin", (JsonObject body) =>
+            // The reply, or a refusal with its code and message.
+            static IResult Answer(Func<object> act)
             {
-                lock (store)
-                {
-                    try { return Results.Json(store.SignIn(body)); }
-                    catch (Refused refused) { return Results.Json(new { error = refused.Message }, statusCode: refused.Code); }
-                }
-            });
+                try { return Results.Json(act()); }
+                catch (Refused refused) { return Results.Json(new { error = refused.Message }, statusCode: refused.Code); }
+            }
+
+            app.MapPost("/signin", (JsonObject body) => { lock (store) return Answer(() => store.SignIn(body)); });
             app.MapGet("/releases", () => Results.Text(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "releases.json")), "application/json"));
 
             app.MapGet("/app/groups", (HttpContext c) => Do(c, store.Groups, true));

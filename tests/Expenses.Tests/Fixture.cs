@@ -38,20 +38,18 @@ public static class Fixture
     public static (Account Account, ExpensesApi Api, string Email) NewAccount(bool paid = true)
     {
         var settings = new Settings(Path.Combine(Directory.CreateTempSubdirectory().FullName, "settings.json"));
-        settings.Set("server", Address.Value);
         var account = new Account(settings);
-        var email = $"{Guid.NewGuid():N}@test.example";
-        Assert.True(Wait(account.SignInAsync(true, "", "", email)));
-        if (paid) Store.MarkPaid(email);
-        return (account, new ExpensesApi(account), email);
+        return (account, new ExpensesApi(account), SignUp(settings, account, paid));
     }
 
     /// <summary>The program's own account signed up, and marked paid unless paid is false.</summary>
-    public static string SignedIn(bool paid = true)
+    public static string SignedIn(bool paid = true) => SignUp(App.Settings, App.Account, paid);
+
+    static string SignUp(Settings settings, Account account, bool paid)
     {
-        App.Settings.Set("server", Address.Value);
+        settings.Set("server", Address.Value);
         var email = $"{Guid.NewGuid():N}@test.example";
-        Assert.True(Wait(App.Account.SignInAsync(true, "", "", email)));
+        Assert.True(Wait(account.SignInAsync(true, "", "", email)));
         if (paid) Store.MarkPaid(email);
         return email;
     }
