@@ -59,7 +59,8 @@ public sealed class GroupPage : UserControl, IReloadable
         }
 
         // Other tabs ignore typing; the filter is reapplied when the expenses tab is drawn again.
-        search.TextChanged += (_, _) => { if (tab == "expenses") FillExpenses(); };
+        // The redraw takes the box out of the tree, so it gets the focus back for the next key.
+        search.TextChanged += (_, _) => { if (tab == "expenses") { FillExpenses(); search.Focus(); } };
 
         Content = Ui.Page(Ui.Stack(12, title, balance, new ScrollViewer
         {

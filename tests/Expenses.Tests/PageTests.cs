@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Threading;
 using ZaldaDex.Expenses.Pages;
 using static ZaldaDex.Core.L10n;
@@ -133,11 +134,17 @@ public class PageTests
         var window = OpenGroup(id);
         Until(() => Shows(window, "Dinner"));
         Assert.True(Shows(window, Ui.Money(15, "EUR")));
-        All<TextBox>(window).Single().Text = L("cat_food").ToUpperInvariant();
+        var search = All<TextBox>(window).Single();
+        search.Text = L("cat_food").ToUpperInvariant();
         Dispatcher.UIThread.RunJobs();
         Assert.True(Shows(window, "Dinner") && Shows(window, "Taxi"));
-        All<TextBox>(window).Single().Text = "tax";
-        Until(() => !Shows(window, "Dinner"));
+        search.Text = "";
+        Dispatcher.UIThread.RunJobs();
+        search.Focus();
+        foreach (var key in "tax") window.KeyTextInput(key.ToString());
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("tax", search.Text);
+        Assert.False(Shows(window, "Dinner"));
         Press(window, "Taxi");
         Assert.Equal("Taxi", Dialog(window).Title);
         Click(Dialog(window), L("close"));
