@@ -105,6 +105,9 @@ public sealed class Store
     static Member Active(Group group, int? id)
         => group.Members.FirstOrDefault(m => m.Active && m.Id == id) ?? throw new Refused(400, "That person is not in this group.");
 
+    static Expense ExpenseOf(Group group, int? expenseId)
+        => group.Expenses.FirstOrDefault(e => e.Id == expenseId) ?? throw new Refused(404, "No such expense.");
+
     static void Log(Group group, Member who, string kind, int? expenseId = null, string? title = null, long? cents = null, int? otherId = null)
         => group.Activity.Add(new Activity(group.Activity.Count + 1, who.Id, kind, expenseId, title, cents, otherId, Now));
 
@@ -188,7 +191,7 @@ public sealed class Store
     public object ExpenseReply(User user, int id, int expenseId)
     {
         var (group, _) = Mine(user, id);
-        var e = group.Expenses.FirstOrDefault(x => x.Id == expenseId) ?? throw new Refused(404, "No such expense.");
+        var e = ExpenseOf(group, expenseId);
         return new { format = 1, expense = ExpenseJson(e), comments = e.Comments };
     }
 
@@ -350,7 +353,7 @@ public sealed class Store
     {
         var (group, me) = Mine(user, id);
         var expense = expenseId is null ? new Expense { Id = Next() }
-            : group.Expenses.FirstOrDefault(e => e.Id == expenseId) ?? throw new Refused(404, "No such expense.");
+            : ExpenseOf(group, expenseId);
         var title = Str(body["title"]);
         var cents = Cents(Num(body["amount"]) ?? 0);
         var mode = Str(body["splitMode"]);
@@ -373,7 +376,7 @@ public sealed class Store
     public object DeleteExpense(User user, int id, int expenseId)
     {
         var (group, me) = Mine(user, id);
-        var expense = group.Expenses.FirstOrDefault(e => e.Id == expenseId) ?? throw new Refused(404, "No such expense.");
+        var expense = ExpenseOf(group, expenseId);
         group.Expenses.Remove(expense);
         Log(group, me, "expense_deleted", null, expense.Title, expense.Cents);
         return new { };
@@ -382,7 +385,7 @@ public sealed class Store
     public object AddComment(User user, int id, int expenseId, JsonObject body)
     {
         var (group, me) = Mine(user, id);
-        var expense = group.Expenses.FirstOrDefault(e => e.Id == expenseId) ?? throw new Refused(404, "No such expense.");
+        var expense = ExpenseOf(group, expenseId);
         var text = Str(body["body"]);
         if (text.Length is 0 or > 1000) throw new Refused(400, "A comment is 1 to 1000 characters.");
         var comment = new Comment(Next(), me.Id, text, Now);
