@@ -44,15 +44,15 @@ public sealed class DialogWindow
     buttons.Children.Add(primaryButton);
     if (secondary != null)
     {
-      var second = new Button { Content = secondary };
-      second.Click += (_, _) => { result = DialogResult.Secondary; window.Close(); };
-      buttons.Children.Add(second);
+      var secondaryButton = new Button { Content = secondary };
+      secondaryButton.Click += (_, _) => { result = DialogResult.Secondary; window.Close(); };
+      buttons.Children.Add(secondaryButton);
     }
-    var close_ = new Button { Content = close };
+    var closeButton = new Button { Content = close };
     // Close leaves the result at its default, so a dialog dismissed this way or by the title bar
     // reports Close.
-    close_.Click += (_, _) => window.Close();
-    buttons.Children.Add(close_);
+    closeButton.Click += (_, _) => window.Close();
+    buttons.Children.Add(closeButton);
 
     var dock = new DockPanel { Margin = new Thickness(24) };
     // The buttons are docked first so the scroll area, added last, fills whatever height remains.

@@ -11,8 +11,6 @@ namespace ZaldaDex.Expenses.Data;
 /// rules live on the server; this only reads and relays.</summary>
 public sealed class ExpensesApi(Account account)
 {
-  readonly Account fs = account;
-
   public sealed record Result(bool Ok, string? Error, int? Id);
 
   /// <summary>The server's message on a 403 (empty if it sent none), null otherwise.</summary>
@@ -21,7 +19,7 @@ public sealed class ExpensesApi(Account account)
   async Task<Result> WriteAsync(HttpMethod method, string path,
                                 JsonObject? body = null)
   {
-    var (code, json) = await fs.AppApiAsync(method, path, body);
+    var (code, json) = await account.AppApiAsync(method, path, body);
     // Any 2xx counts as success, even one with no body, since json may be null.
     var ok = code is >= 200 and < 300;
     string? error = null;
@@ -45,7 +43,7 @@ public sealed class ExpensesApi(Account account)
     // The slice drops "/app/", so "/app/groups/3" looks up "groups/3" in the demo table; every
     // read path must keep that prefix.
     if (App.Demo) return App.DemoPart(path["/app/".Length..]);
-    var (code, json) = await fs.AppApiAsync(HttpMethod.Get, path);
+    var (code, json) = await account.AppApiAsync(HttpMethod.Get, path);
     // Each read overwrites Refused, so it describes only the latest call and is null again after
     // any non-403 answer.
     Refused = code != 403 ? null

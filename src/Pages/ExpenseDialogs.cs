@@ -203,13 +203,13 @@ public static class ExpenseDialogs
             // ExpenseBody.
             var shares = rows.Where(r => r.Check.IsChecked == true)
                              .ToDictionary(r => r.M.Id, r => r.Value.Text ?? "");
-            var body2 = Model.ExpenseBody(title.Text ?? "", total.Value,
+            var request = Model.ExpenseBody(title.Text ?? "", total.Value,
                 (int)((ComboBoxItem)paidBy.SelectedItem!).Tag!,
                 Mode(), shares,
                 (string)((ComboBoxItem)cat.SelectedItem!).Tag!,
                 (date.SelectedDate ?? DateTime.Now).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
                 note.Text ?? "");
-            var r = await App.Api.SaveExpenseAsync(d.Group.Id, editing?.Id, body2);
+            var r = await App.Api.SaveExpenseAsync(d.Group.Id, editing?.Id, request);
             if (window.Said(r, null)) return true;
         }
     }

@@ -77,8 +77,8 @@ public sealed class GroupsPage : UserControl, IReloadable
         }
         // A blank or whitespace-only search matches every group. Matching ignores case under the
         // current culture.
-        string ask = (search.Text ?? "").Trim();
-        foreach (GroupSummary group in groups.Where(g => ask.Length == 0 || g.Name.Contains(ask, StringComparison.CurrentCultureIgnoreCase)))
+        string query = (search.Text ?? "").Trim();
+        foreach (GroupSummary group in groups.Where(g => query.Length == 0 || g.Name.Contains(query, StringComparison.CurrentCultureIgnoreCase)))
         {
             TextBlock balance = Ui.Body(Ui.MyBalance(group.MyBalance, group.Currency));
             balance.Foreground = Ui.BalanceBrush(group.MyBalance);
