@@ -77,7 +77,7 @@ public sealed class DialogWindow
   /// <summary>
   /// Each call awaits the same window, so the result reflects whichever button closed it last.
   /// </summary>
-  public async System.Threading.Tasks.Task<DialogResult> ShowAsync(Window? owner)
+  public async Task<DialogResult> ShowAsync(Window? owner)
   {
     await window.ShowDialog(owner);
     return result;
@@ -90,7 +90,7 @@ public static class Dialogs
   /// The empty title and the fixed 440 width give every confirmation the same plain look; only
   /// Primary counts as yes.
   /// </summary>
-  public static async System.Threading.Tasks.Task<bool> ConfirmAsync(
+  public static async Task<bool> ConfirmAsync(
     Window owner, string text, string button)
     => await new DialogWindow("", Ui.Body(text), button,
          Core.L10n.L("cancel"), width: 440).ShowAsync(owner) == DialogResult.Primary;

@@ -106,7 +106,7 @@ public static class ExpenseDialogs
         var cat = new ComboBox { MinWidth = 220 };
         foreach (var (id, icon) in Model.Categories)
             cat.Items.Add(new ComboBoxItem { Content = icon + " " + L10n.L("cat_" + id), Tag = id });
-        cat.SelectedIndex = Math.Max(0, Array.FindIndex(Model.Categories, c => c.Item1 == (editing?.Category ?? "food")));
+        cat.SelectedIndex = Math.Max(0, Array.FindIndex(Model.Categories, c => c.Code == (editing?.Category ?? "food")));
         var mode = new ComboBox { MinWidth = 200 };
         foreach (var split in Model.SplitModes) mode.Items.Add(new ComboBoxItem { Content = L10n.L("split_" + split), Tag = split });
         mode.SelectedIndex = Math.Max(0, Array.IndexOf(Model.SplitModes, editing?.SplitMode ?? "equal"));
@@ -115,7 +115,7 @@ public static class ExpenseDialogs
         var problem = new TextBlock { Foreground = Ui.BalanceBrush(-1), TextWrapping = TextWrapping.Wrap };
 
         // One row per active member: who takes part, and their share/percentage/weight when needed.
-        var rows = new List<(ZaldaDex.Expenses.Data.Member M, CheckBox Check, TextBox Value)>();
+        var rows = new List<(Member M, CheckBox Check, TextBox Value)>();
         var forWhom = Ui.Stack(6, Ui.Strong(L10n.L("for_whom")));
         foreach (var m in members)
         {
@@ -150,8 +150,8 @@ public static class ExpenseDialogs
                     rows.Where(r => r.Check.IsChecked == true).ToDictionary(r => r.M.Id, r => r.Value.Text ?? ""));
             problem.Text = warn switch
             {
-                ZaldaDex.Expenses.Data.SplitProblem.AmountSum a => L10n.L("split_sum_amount", Ui.Money(a.Sum, cur), Ui.Money(parsed!.Value, cur)),
-                ZaldaDex.Expenses.Data.SplitProblem.PercentSum ps => L10n.L("split_sum_percent",
+                SplitProblem.AmountSum a => L10n.L("split_sum_amount", Ui.Money(a.Sum, cur), Ui.Money(parsed!.Value, cur)),
+                SplitProblem.PercentSum ps => L10n.L("split_sum_percent",
                     ps.Sum.ToString("0.0", L10n.Culture)),
                 _ => "",
             };

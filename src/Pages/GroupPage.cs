@@ -64,8 +64,8 @@ public sealed class GroupPage : UserControl, IReloadable
 
         Content = Ui.Page(Ui.Stack(12, title, balance, new ScrollViewer
         {
-            Content = bar, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
-            VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
+            Content = bar, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
         }, body));
         Reload();
     }
@@ -285,7 +285,7 @@ public sealed class GroupPage : UserControl, IReloadable
     private static string MonthText(string month) =>
         DateTime.TryParseExact(month, "yyyy-MM", System.Globalization.CultureInfo.InvariantCulture,
             System.Globalization.DateTimeStyles.None, out var d)
-            ? d.ToString("MMMM yyyy", Core.L10n.Culture) : month;
+            ? d.ToString("MMMM yyyy", Culture) : month;
 
     private void Bars(string heading, List<(string Name, double Sum)> rows)
     {
