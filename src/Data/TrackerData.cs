@@ -4,7 +4,7 @@ namespace ZaldaDex.Expenses.Data;
 public sealed record Member(int Id, string Name, string Role, bool Active, bool HasAccount, bool IsMe);
 
 /// <summary>One person's portion of an expense (the amount they owe for it).</summary>
-public sealed record Share(int MemberId, double Amount, double?Input);
+public sealed record Share(int MemberId, double Amount, double? Input);
 
 /// <summary>An expense, with its shares and comment count.</summary>
 public sealed record Expense(
@@ -15,12 +15,12 @@ public sealed record Expense(
     string SplitMode,
     string Category,
     string SpentOn,
-    string Note,
+    string? Note,
     IReadOnlyList<Share> Shares,
     int Comments);
 
 /// <summary>A record that a member settled up with another.</summary>
-public sealed record Payment(int Id, int From, int To, double Amount, string PaidOn, string Note);
+public sealed record Payment(int Id, int From, int To, double Amount, string PaidOn, string? Note);
 
 /// <summary>A suggested transfer derived from the balances.</summary>
 public sealed record Transfer(int From, int To, double Amount);
