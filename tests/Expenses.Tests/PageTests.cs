@@ -7,7 +7,7 @@ using static ZaldaDex.Expenses.Tests.Fixture;
 
 namespace ZaldaDex.Expenses.Tests;
 
-/// <summary>One test a job, from the real MainWindow against the server stand-in.</summary>
+/// <summary>One test per feature, from the real MainWindow against the server stand-in.</summary>
 public class PageTests
 {
     static string Me => App.Account.Profile!.Name;
