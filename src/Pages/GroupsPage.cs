@@ -49,7 +49,7 @@ public sealed class GroupsPage : UserControl, IReloadable
             {
                 groups = [];
                 list.Children.Clear();
-                list.Children.Add(Ui.Body(string.IsNullOrEmpty(refused) ? L10n.L("load_failed") : refused!));
+                list.Children.Add(Ui.Body(string.IsNullOrEmpty(refused) ? L10n.L("load_failed") : refused));
                 if (refused is not null)
                 {
                     // English uses the bare address; any other language adds its code as a path

@@ -17,8 +17,7 @@ public static class UpdateWindow
             foreach (var note in release.Notes) body.Children.Add(Ui.Body("• " + note, false));
         }
         body.Children.Add(Ui.Body(L10n.L("update_how"), true));
-        // Width 560 and height 480 are passed to the dialog; closing it or choosing the secondary
-        // button opens nothing.
+        // Only the primary button opens the download page; closing the dialog opens nothing.
         var choice = await new DialogWindow(L10n.L("update_title"), body,
             L10n.L("update_now"), L10n.L("close"), null, 560, 480).ShowAsync(owner);
         if (choice == DialogResult.Primary) Ui.Open(info.Latest.Url);
